@@ -1,0 +1,13 @@
+namespace TQ.ArzLib
+{
+    /// <summary>
+    /// Kinds of field value a record entry can hold.
+    /// </summary>
+    public enum FieldType
+    {
+        Integer,
+        Float,
+        String,
+        Boolean
+    }
+}
