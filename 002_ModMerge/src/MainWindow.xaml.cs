@@ -13,6 +13,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
+using Microsoft.Win32;
 using ModMerge.ListBoxItems;
 using ModMerge.Utils;
 using TQ.ArcLib;
@@ -102,7 +103,11 @@ namespace ModMerge
 				                         MoveModListBoxItem(assetListBox, +1);
 				                         UpdateMoveButtons(assetListBox, assetUpButton, assetDownButton);
 			                         };
-			destinationTextBox.TextChanged += (sender, e) => UpdateCompileState();
+			destinationTextBox.TextChanged += (sender, e) =>
+			                                  {
+				                                  UpdateDestinationState();
+				                                  UpdateCompileState();
+			                                  };
 
 			string tqDir = LoadStringSetting("TQDIR");
 			string itDir = LoadStringSetting("ITDIR");
@@ -115,6 +120,7 @@ namespace ModMerge
 
 			// The mod folder is not persisted. It is found again on every start by scanning.
 			ScanModDir();
+			UpdateDestinationState();
 			UpdateCompileState();
 		}
 
@@ -207,6 +213,15 @@ namespace ModMerge
 			              && _pathInfo.TQDir != null;
 			compileButton.IsEnabled = enabled;
 			advancedCompileButton.IsEnabled = enabled;
+		}
+
+		private void UpdateDestinationState()
+		{
+			// The destination is a folder made under the mod folder, so its trimmed name must be a
+			// valid folder name.
+			var name = destinationTextBox.Text.Trim();
+			_validDest = name != "" && name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0;
+			destStatusImage.Source = ((System.Drawing.Bitmap) _iResourceManager.GetObject(_validDest ? "yesImage" : "noImage")).ToBitmapSource();
 		}
 
 		private void RefreshModLists()
@@ -664,8 +679,11 @@ namespace ModMerge
 			ScanTQDir();
 			tqDirectoryButton.IsChecked = false;
 		}
-		private static void ScanTQDir()
+		private void ScanTQDir()
 		{
+			var installLocation = GetInstallLocation(@"SOFTWARE\Iron Lore\Titan Quest");
+			if(installLocation != null)
+				_pathInfo.TQDir = new DirectoryInfo(installLocation);
 		}
 
 		private void ITDirScanClick(object sender, RoutedEventArgs e)
@@ -673,8 +691,22 @@ namespace ModMerge
 			ScanITDir();
 			itDirectoryButton.IsChecked = false;
 		}
-		private static void ScanITDir()
+		private void ScanITDir()
 		{
+			var installLocation = GetInstallLocation(@"SOFTWARE\Iron Lore\Titan Quest Immortal Throne");
+			if(installLocation != null)
+				_pathInfo.ITDir = new DirectoryInfo(installLocation);
+		}
+
+		/// <summary>
+		/// The game's installer records its folder in the 32-bit view of HKEY_LOCAL_MACHINE; null
+		/// when nothing is recorded.
+		/// </summary>
+		private static string GetInstallLocation(string keyName)
+		{
+			using(var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+			using(var key = baseKey.OpenSubKey(keyName))
+				return key == null ? null : key.GetValue("Install Location") as string;
 		}
 
 		private void ModDirScanClick(object sender, RoutedEventArgs e)
