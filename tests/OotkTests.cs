@@ -119,16 +119,20 @@ namespace Tests
         [Fact]
         public void DeletionQueueRunsWhatIsQueuedWhileItDrains()
         {
-            var ran = new List<string>();
-            DeletionQueue.Enqueue(() =>
+            // Inside a context, since the queue may also hold deletions from earlier tests' finalizers.
+            WithContext(() =>
             {
-                ran.Add("first");
-                DeletionQueue.Enqueue(() => ran.Add("second"));
+                var ran = new List<string>();
+                DeletionQueue.Enqueue(() =>
+                {
+                    ran.Add("first");
+                    DeletionQueue.Enqueue(() => ran.Add("second"));
+                });
+
+                DeletionQueue.ProcessAll();
+
+                Assert.Equal(new[] { "first", "second" }, ran);
             });
-
-            DeletionQueue.ProcessAll();
-
-            Assert.Equal(new[] { "first", "second" }, ran);
         }
     }
 }
