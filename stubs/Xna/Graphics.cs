@@ -9,8 +9,6 @@ namespace Microsoft.Xna.Framework.Graphics
 {
     public enum DeviceType
     {
-        Hardware,
-        Reference,
         NullReference
     }
 
