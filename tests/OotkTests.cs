@@ -15,7 +15,9 @@ namespace Tests
     public class OotkTests
     {
         const string VertexSource = "#version 330\nin vec2 position;\nvoid main() { gl_Position = vec4(position, 0.0, 1.0); }";
-        const string FragmentSource = "#version 330\nuniform vec4 color;\nout vec4 fragColor;\nvoid main() { fragColor = color; }";
+        // A uniform name longer than a default StringBuilder's 16 characters.
+        const string ColorUniform = "fragmentColorSetByTheApplication";
+        const string FragmentSource = "#version 330\nuniform vec4 " + ColorUniform + ";\nout vec4 fragColor;\nvoid main() { fragColor = " + ColorUniform + "; }";
 
         static void WithContext(Action action)
         {
@@ -57,7 +59,7 @@ namespace Tests
                 GL.Clear(ClearBufferMask.ColorBufferBit | ClearBufferMask.DepthBufferBit);
                 program.Use();
                 var color = new Vector4(1f, 0.5f, 0f, 1f);
-                program.SetUniform("color", ref color);
+                program.SetUniform(ColorUniform, ref color);
                 GL.DrawArrays(PrimitiveType.Triangles, 0, 3);
                 framebuffer.Release();
                 var pixels = new byte[16 * 16 * 4];
@@ -65,7 +67,7 @@ namespace Tests
 
                 Assert.Equal(new byte[] { 255, 128, 0, 255 }, new ArraySegment<byte>(pixels, (2 * 16 + 2) * 4, 4));
                 Assert.Equal(new byte[] { 0, 0, 255, 255 }, new ArraySegment<byte>(pixels, (13 * 16 + 13) * 4, 4));
-                Assert.Contains(program.Uniforms, x => x.Name == "color" && x.Type == ActiveUniformType.FloatVec4);
+                Assert.Contains(program.Uniforms, x => x.Name == ColorUniform && x.Type == ActiveUniformType.FloatVec4);
 
                 vao.Delete();
                 buffer.Delete();

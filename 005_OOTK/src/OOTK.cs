@@ -325,7 +325,7 @@ namespace OOTK {
 			for (int i = 0; i < uniformCount; i++) {
 				int length, size;
 				ActiveUniformType type;
-				var name = new StringBuilder();
+				var name = new StringBuilder(maxNameLength);
 
 				// The buffer size is the longest active name, so every name fits without
 				// truncation.
