@@ -45,10 +45,10 @@ namespace ModMerge
 		{
 			InitializeComponent();
 
-			// The access rule grants full control to the well-known Everyone group, resolved by
-			// SID so that the account name matches the system language. Every created settings
-			// file, folder and output file gets this rule.
-			var dirtyAccountName = new SecurityIdentifier(WellKnownSidType.WorldSid, null).Translate(typeof (NTAccount)).ToString();
+			// The access rule grants full control to the current user only, resolved by SID, so
+			// that no other user can change the settings that pick the archive tool. Every created
+			// settings file, folder and output file gets this rule.
+			var dirtyAccountName = WindowsIdentity.GetCurrent().User.Translate(typeof (NTAccount)).ToString();
 			_accessRule = new FileSystemAccessRule(dirtyAccountName, FileSystemRights.FullControl, AccessControlType.Allow);
 			_dSecurity = new DirectorySecurity();
 			_dSecurity.AddAccessRule(_accessRule);
@@ -132,7 +132,7 @@ namespace ModMerge
 
 		private void SaveStringSetting(string key, string value)
 		{
-			var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+			var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
 			                        @"ModMerge\Settings\",
 			                        key);
 			var dir = Path.GetDirectoryName(path);
@@ -150,7 +150,7 @@ namespace ModMerge
 
 		private static string LoadStringSetting(string key)
 		{
-			var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+			var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
 			                        @"ModMerge\Settings\",
 			                        key);
 			return File.Exists(path) ? File.ReadAllText(path) : null;
@@ -491,7 +491,7 @@ namespace ModMerge
 			outInfo.Assets = new Dictionary<string, FileInfo>();
 			var extractorBuffer = new Dictionary<string, DirectoryInfo>();
 			var extractedFiles = new Dictionary<string, HashSet<string>>();
-			string tempAssetsDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+			string tempAssetsDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
 			                                    @"ModMerge\Temp\");
 			if(Directory.Exists(tempAssetsDir))
 			{
