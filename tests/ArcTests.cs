@@ -55,6 +55,18 @@ namespace Tests
             var entries = ReadAll(stream);
             Assert.Equal(stored, entries["text\\stored.txt"]);
             Assert.Equal(compressed, entries["data\\big.bin"]);
+
+            // A writer that starts partway into a stream keeps what lies before it and puts the
+            // data 800 bytes after its own header.
+            var prefixed = new MemoryStream();
+            prefixed.Write(new byte[1000], 0, 1000);
+            writer = new ArcWriter(prefixed, Header, 1, 2);
+            writer.WriteFile("text\\stored.txt", stored);
+            writer.Finish();
+
+            Assert.Equal(new byte[1000], prefixed.ToArray().Take(1000));
+            Assert.Equal(Header, prefixed.ToArray().Skip(1000).Take(8));
+            Assert.Equal(stored, prefixed.ToArray().Skip(1800).Take(stored.Length));
         }
 
         [Fact]
@@ -64,8 +76,9 @@ namespace Tests
             try
             {
                 var main = WriteTextArc(directory, "main.arc", "a.txt", "tagA=Äpfel\r\ntagB=B\r\n", "b.txt", "tagC=C");
-                var cleanFiller = WriteTextArc(directory, "filler.arc", "a.txt", "tagA=Apples\ntagD=D", "other.txt", "x=y");
+                var cleanFiller = WriteTextArc(directory, "filler.arc", "a.txt", "tagA=Apples\ntagD=D");
                 var dirtyFiller = WriteTextArc(directory, "dirty.arc", "b.txt", "tagC=C\nno pair here");
+                var extraFiller = WriteTextArc(directory, "extra.arc", "b.txt", "tagC=C", "other.txt", "x=y");
                 var output = Path.Combine(directory, "out.arc");
 
                 bool clean;
@@ -82,6 +95,11 @@ namespace Tests
                 Assert.Equal("tagA=Äpfel\r\ntagB=B\r\n", Encoding.GetEncoding(1252).GetString(entries["a.txt"]));
 
                 StringUtils.MergeTextArcs(main, dirtyFiller, output, out clean);
+
+                Assert.False(clean);
+
+                // The filler's other.txt is not in the main archive, so it is lost.
+                StringUtils.MergeTextArcs(main, extraFiller, output, out clean);
 
                 Assert.False(clean);
             }

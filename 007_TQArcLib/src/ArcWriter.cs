@@ -43,9 +43,8 @@ namespace TQ.ArcLib
 			info.Write(unknown2);	
 			info.Write(0); //part info start, later overwritten.
 			
-			// Data starts at absolute 800, leaving a gap after the 28-byte header; this ignores
-			// startPosition, so a non-zero start can overlap the header.
-			currentPosition = 800;
+			// Data starts 800 bytes after startPosition, leaving a gap after the 28-byte header.
+			currentPosition = startPosition + 800;
 		}
 
 		/// <summary>
