@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -78,12 +79,14 @@ namespace Tests
         [Fact]
         public void DiffKeepsChangedAndNewFieldsAndNullsRemovedOnes()
         {
-            var baseRecord = MakeRecord("r", Int("same", 1), Int("changed", 1), Str("removed", "x"));
+            var baseRecord = MakeRecord("r", Int("same", 1), Int("changed", 1), Str("removed", "x"), new BoolField { Key = "flag", Values = new[] { true } });
             var changed = MakeRecord("r", Int("same", 1), Int("changed", 2), Str("added", "y"));
 
             var diff = changed.Diff(baseRecord);
 
-            Assert.Equal(new Field[] { Int("changed", 2), Str("added", "y"), new StringField { Key = "removed" } }, diff.Fields);
+            Assert.Equal(new Field[] { Int("changed", 2), Str("added", "y"), new StringField { Key = "removed" }, new BoolField { Key = "flag" } }, diff.Fields);
+            // Null fields hash like any other, so the diff's fields fit in a set.
+            Assert.Equal(diff.Fields.Length, new HashSet<Field>(diff.Fields).Count);
             Assert.Equal(changed.Fields, changed.Diff(null).Fields);
         }
 

@@ -23,8 +23,8 @@ namespace TQ.ArzLib.Fields
         public override int GetHashCode()
         {
             // Hashes the key and the length only; Equals is stricter, which is consistent. A null
-            // field throws here.
-            return (this.Key + this.Values.Length).GetHashCode();
+            // field hashes its key with "null".
+            return (this.Key + (this.Values != null ? this.Values.Length.ToString() : "null")).GetHashCode();
         }
 
         public override bool Equals(object obj)
