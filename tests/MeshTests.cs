@@ -40,7 +40,10 @@ namespace Tests
                 hitboxes: new[] { new Hitbox("box", new float[,] { { 1, 2, 3 }, { 4, 5, 6 } }, new float[,] { { 1, 0, 0 }, { 0, 1, 0 }, { 0, 0, 1 } }, new byte[] { 1, 2, 3, 4 }) },
                 extents: new float[,] { { -1, 1 }, { -2, 2 }, { -3, 3 } },
                 shorts: new short[,] { { 1, 2, 3 }, { 4, 5, 6 } },
-                strings: new[] { "first", "second" });
+                strings: new[] { "first", "second" },
+                section2: new byte[] { 2, 2 },
+                section9: new byte[] { 9 },
+                section12: new byte[] { 12, 12, 12 });
         }
 
         [Fact]
@@ -74,6 +77,11 @@ namespace Tests
             Assert.Equal(-2f, mesh.Extents[1, 0]);
             Assert.Equal(6, mesh.Shorts[1, 2]);
             Assert.Equal(new[] { "first", "second" }, mesh.Strings);
+            Assert.Equal(new byte[] { 2, 2 }, mesh.Section2);
+            Assert.Equal(new byte[] { 9 }, mesh.Section9);
+            Assert.Equal(new byte[] { 12, 12, 12 }, mesh.Section12);
+            // An explicit length counts the whole mesh, header included.
+            Assert.Equal(bytes, Mesh.Parse(bytes, 0, bytes.Length).GetBytes());
         }
 
         [Fact]

@@ -125,6 +125,11 @@ namespace TQ.Mesh
             {
                 length = buffer.Length - offset;
             }
+            else
+            {
+                // The given length counts the header and version byte skipped above.
+                length -= Header.Length + 1;
+            }
 
             var stream = new MemoryStream(buffer, offset, length);
             var reader = new BinaryReader(stream);
@@ -319,8 +324,8 @@ namespace TQ.Mesh
         }
 
         /// <summary>
-        /// Writes only the sections whose properties are set, in ascending id order. Section2,
-        /// Section9 and Section12 are never written, and no trailing byte is added.
+        /// Writes only the sections whose properties are set, in ascending id order; no trailing
+        /// byte is added.
         /// </summary>
         public byte[] GetBytes()
         {
@@ -340,6 +345,13 @@ namespace TQ.Mesh
                 writer.Write(mifBytes.Length + 4);
                 writer.Write(mifBytes.Length);
                 writer.Write(mifBytes);
+            }
+
+            if (this.Section2 != null)
+            {
+                writer.Write(Section2Id);
+                writer.Write(this.Section2.Length);
+                writer.Write(this.Section2);
             }
 
             if (this.TextData != null)
@@ -397,6 +409,13 @@ namespace TQ.Mesh
                 writer.Write(hitboxBytes);
             }
 
+            if (this.Section9 != null)
+            {
+                writer.Write(Section9Id);
+                writer.Write(this.Section9.Length);
+                writer.Write(this.Section9);
+            }
+
             if (this.Extents != null)
             {
                 writer.Write(ExtentsId);
@@ -415,6 +434,13 @@ namespace TQ.Mesh
 
                 writer.Write(shortBytes.Length);
                 writer.Write(shortBytes);
+            }
+
+            if (this.Section12 != null)
+            {
+                writer.Write(Section12Id);
+                writer.Write(this.Section12.Length);
+                writer.Write(this.Section12);
             }
 
             if (this.Strings != null)
