@@ -53,7 +53,11 @@ namespace XNALoader
                 rawData[i * bytesPerPixel + 2] = data[i].R;
                 rawData[i * bytesPerPixel + 3] = data[i].A;
             }
-            return BitmapSource.Create(texture2D.Width, texture2D.Height, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, rawData, stride);
+            var image = BitmapSource.Create(texture2D.Width, texture2D.Height, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, rawData, stride);
+            // The pixels are copied out, so the texture and the device are released here.
+            texture2D.Dispose();
+            gd.Dispose();
+            return image;
         }
     }
 }

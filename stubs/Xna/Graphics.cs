@@ -38,10 +38,14 @@ namespace Microsoft.Xna.Framework.Graphics
     {
     }
 
-    public class GraphicsDevice
+    public class GraphicsDevice : IDisposable
     {
         public GraphicsDevice(GraphicsAdapter adapter, DeviceType deviceType, IntPtr renderWindowHandle,
             PresentationParameters presentationParameters)
+        {
+        }
+
+        public void Dispose()
         {
         }
     }
@@ -66,9 +70,9 @@ namespace Microsoft.Xna.Framework.Graphics
         public byte A { get; set; }
     }
 
-    public class Texture2D
+    public class Texture2D : IDisposable
     {
-        private readonly Color[] _pixels;
+        private Color[] _pixels;
 
         private Texture2D(int width, int height, Color[] pixels)
         {
@@ -102,6 +106,11 @@ namespace Microsoft.Xna.Framework.Graphics
         public void GetData<T>(T[] data) where T : struct
         {
             Array.Copy(_pixels, data, data.Length);
+        }
+
+        public void Dispose()
+        {
+            _pixels = null;
         }
     }
 }
