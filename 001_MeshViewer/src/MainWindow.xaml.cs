@@ -96,10 +96,12 @@ namespace MeshViewer {
                 ValidateNames = true,
             };
             if (dialog.ShowDialog(this) == true) {
-                var stream = File.OpenRead(dialog.FileName);
                 BitmapDecoder decoder;
-                try { decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.Default); }
-                catch { return; }
+                // OnLoad decodes the whole image at once, so the file is closed right after.
+                using (var stream = File.OpenRead(dialog.FileName)) {
+                    try { decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad); }
+                    catch { return; }
+                }
                 var brush = new ImageBrush(decoder.Frames[0]) {
                     TileMode = TileMode.FlipXY,
                     ViewportUnits = BrushMappingMode.Absolute,
@@ -126,10 +128,12 @@ namespace MeshViewer {
                 ValidateNames = true,
             };
             if (dialog.ShowDialog(this) == true) {
-                var stream = File.OpenRead(dialog.FileName);
                 BitmapDecoder decoder;
-                try { decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.Default); }
-                catch { return; }
+                // OnLoad decodes the whole image at once, so the file is closed right after.
+                using (var stream = File.OpenRead(dialog.FileName)) {
+                    try { decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad); }
+                    catch { return; }
+                }
                 var brush = new ImageBrush(decoder.Frames[0]) {
                     TileMode = TileMode.FlipXY,
                     ViewportUnits = BrushMappingMode.Absolute,
