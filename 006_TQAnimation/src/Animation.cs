@@ -68,7 +68,7 @@ namespace TQ.Animation
 			stream.Write(Header, 0, Header.Length);
 
 			var bonecount = BitConverter.GetBytes(BoneAnimations.Length);
-			// Stays -1 when there are no bones, and -1 is then written as the frame count.
+			// Stays -1 when there are no bones, and 0 is then written as the frame count.
 			var framecount = -1;
 			foreach (var boneanimation in BoneAnimations)
 			{
@@ -79,7 +79,7 @@ namespace TQ.Animation
 				else if (boneanimation.BoneAnimationFrames.Length != framecount)
 					throw new InvalidOperationException("Frame-counts don't match!");
 			}
-			var framectBytes = BitConverter.GetBytes(framecount);
+			var framectBytes = BitConverter.GetBytes(Math.Max(framecount, 0));
 			var fpsBytes = BitConverter.GetBytes(Fps);
 			
 			stream.Write(bonecount, 0, bonecount.Length);

@@ -12,7 +12,7 @@ namespace TQ.ArcLib
 	/// <remarks>
 	/// Supports both compressed and uncompressed entries inside an archive.
 	/// </remarks>
-	public class ArcReader
+	public class ArcReader : IDisposable
 	{
 		/// <summary>
 		/// Create an ArcReader over an archive in a stream.
@@ -290,10 +290,21 @@ namespace TQ.ArcLib
 				throw new InvalidDataException("Range lies outside the archive.");
 			}
 		}
+		/// <summary>
+		/// Closes <see cref="Source"/> unless <see cref="LeaveOpen"/> is set.
+		/// </summary>
+		public void Dispose()
+		{
+			if(!LeaveOpen && Source != null)
+			{
+				Source.Close();
+			}
+			GC.SuppressFinalize(this);
+		}
 		~ArcReader()
 		{
-			// Only the finalizer closes Source, and only when the caller has not asked to keep it
-			// open.
+			// Without Dispose, the finalizer closes Source, and only when the caller has not asked
+			// to keep it open.
 			if(!LeaveOpen && Source != null)
 			{
 				Source.Close();

@@ -87,9 +87,8 @@ namespace TQ.ArzLib.Fields
 
         public override string ToString()
         {
-            // Values are concatenated as-is, so a null element prints empty and a value containing
-            // "]" or ", ]" would be altered by the replacements.
-            return Values != null ? Values.Aggregate("[]", (r, x) => r.Replace("]", x + ", ]"), r => r.Replace(", ]", "]")) : "null";
+            // Values are joined as-is, so a null element prints empty.
+            return Values != null ? "[" + string.Join(", ", Values) + "]" : "null";
         }
     }
 }
