@@ -41,17 +41,17 @@ namespace TQ.ArcLib
 			// Sizes are checked in long arithmetic so that, say, 200000000 parts times 12 cannot
 			// wrap past int and slip inside the stream length.
 			if(FileCount < 0 || PartCount < 0 || PartInfoOffset < 0
-				|| PartInfoOffset + 12L * PartCount > Source.Length
-				|| 44L * FileCount > Source.Length)
+				|| PartInfoOffset + PartInfo.BinarySize * (long)PartCount > Source.Length
+				|| AssetInfo.BinarySize * (long)FileCount > Source.Length)
 			{
 				throw new InvalidDataException("Archive tables lie outside the stream.");
 			}
 			// Names follow the part table directly; with PartInfoOffset 1000 and 3 parts they
 			// start at 1036.
-			StringOffset   = PartInfoOffset + 12 * PartCount;
+			StringOffset   = PartInfoOffset + PartInfo.BinarySize * PartCount;
 			// The file table fills the last 44 * FileCount bytes; a 10000-byte stream with 5 files
 			// puts it at 9780.
-			FileInfoOffset = (int)Source.Length - 44 * FileCount;
+			FileInfoOffset = (int)Source.Length - AssetInfo.BinarySize * FileCount;
 		}
 		/// <summary>
 		/// The actual (seekable) stream that contains the archive data.
@@ -109,7 +109,7 @@ namespace TQ.ArcLib
 				lock(Source) {
 				// Each pass seeks afresh because a consumer of the iterator may read other data
 				// from Source between items.
-				Source.Seek(PartInfoOffset + i*12, SeekOrigin.Begin);
+				Source.Seek(PartInfoOffset + i*PartInfo.BinarySize, SeekOrigin.Begin);
 				part = new PartInfo{
 					Offset         = reader.ReadInt32(),
 					CompressedSize = reader.ReadInt32(),
@@ -130,7 +130,7 @@ namespace TQ.ArcLib
 				AssetInfo asset;
 				lock(Source) {
 				// Records are 44 bytes apart, matching AssetInfo.BinarySize.
-				Source.Seek(FileInfoOffset + i*44, SeekOrigin.Begin);
+				Source.Seek(FileInfoOffset + i*AssetInfo.BinarySize, SeekOrigin.Begin);
 				asset = new AssetInfo{
 					Storage        = (AssetInfo.StorageType)reader.ReadInt32(),
 					Offset         = reader.ReadInt32(),
@@ -215,7 +215,7 @@ namespace TQ.ArcLib
 			BinaryReader reader = new BinaryReader(Source);
 			lock(Source)
 			{
-				Source.Seek(PartInfoOffset + index*12, SeekOrigin.Begin);
+				Source.Seek(PartInfoOffset + index*PartInfo.BinarySize, SeekOrigin.Begin);
 				return new PartInfo{
 					Offset         = reader.ReadInt32(),
 					CompressedSize = reader.ReadInt32(),

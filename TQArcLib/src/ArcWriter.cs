@@ -66,7 +66,7 @@ namespace TQ.ArcLib
 		public void WriteFile(string name, byte[] data,
 			AssetInfo.StorageType storageType = AssetInfo.StorageType.Uncompressed,
 			int unknown1 = 0, int unknown2 = 0, int unknown3 = 0,
-			int partSize = 0x40000, int compressionLevel = 1)
+			int partSize = PartInfo.MaximumUncompressedSize, int compressionLevel = 1)
 		{
 			if(storageType == AssetInfo.StorageType.Uncompressed)
 			{
@@ -177,7 +177,7 @@ namespace TQ.ArcLib
 				writer.Write((int)currentPosition);
 				// The fifth header value gets the name table start; offset 32 below then
 				// overwrites it with the file table start.
-				writer.Write((int)currentPosition + 12*partInfos.Count);
+				writer.Write((int)currentPosition + PartInfo.BinarySize*partInfos.Count);
 				
 				Destination.Seek(currentPosition, SeekOrigin.Begin);
 				

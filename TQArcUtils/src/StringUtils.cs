@@ -63,7 +63,7 @@ namespace TQ.ArcUtils
                     }
                     // The output always gets the main archive's bytes, stored uncompressed; filler
                     // text is only checked, never written.
-                    writer.WriteFile(kv.Key, main.GetBytes(kv.Value), AssetInfo.StorageType.Uncompressed, kv.Value.Unknown1, kv.Value.Unknown2, kv.Value.Unknown3, 0x40000, 1);
+                    writer.WriteFile(kv.Key, main.GetBytes(kv.Value), AssetInfo.StorageType.Uncompressed, kv.Value.Unknown1, kv.Value.Unknown2, kv.Value.Unknown3, PartInfo.MaximumUncompressedSize, 1);
                 }
                 // Filler entries that the main archive lacks are not written, so their text is lost.
                 if (fillerInfo.Count > 0)
