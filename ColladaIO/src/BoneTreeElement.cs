@@ -108,7 +108,7 @@ namespace ColladaIO
 				{
 					// Invariant culture keeps a dot as decimal separator; values are written row
 					// by row.
-					matrixNode.Add(new XText(((float)GetJointMatrix()[r, c]).ToString(System.Globalization.CultureInfo.InvariantCulture) + " "));
+					matrixNode.Add(new XText(GetJointMatrix()[r, c].ToString(System.Globalization.CultureInfo.InvariantCulture) + " "));
 				}
 			}
 

@@ -59,7 +59,7 @@ namespace MeshViewer {
                     // Each triangle's indices are added in reverse order, flipping its winding and
                     // therefore which side WPF treats as the front face.
                     for(int j = 2; j >= 0; j--) {
-                        indices.Add((int)mesh.Triangles[i, j]);
+                        indices.Add(mesh.Triangles[i, j]);
                     }
                 }
                 meshgeometry.TriangleIndices = indices;

@@ -154,11 +154,11 @@ namespace OOTK {
 		/// through the array overloads leave Level unchanged.
 		/// </summary>
 		public void Texture2D_(Texture texture, FramebufferAttachment attachment) {
-			GL.FramebufferTexture2D((FramebufferTarget)_target, (FramebufferAttachment)attachment, (TextureTarget)texture.Target, (int)texture, texture.Level);
+			GL.FramebufferTexture2D(_target, attachment, texture.Target, (int)texture, texture.Level);
 		}
 
 		public void Renderbuffer(FramebufferAttachment attachment, Renderbuffer renderbuffer) {
-			GL.FramebufferRenderbuffer((FramebufferTarget)_target, (FramebufferAttachment)attachment, RenderbufferTarget.Renderbuffer, (int)renderbuffer);
+			GL.FramebufferRenderbuffer(_target, attachment, RenderbufferTarget.Renderbuffer, (int)renderbuffer);
 		}
 
 		int _framebufferId = -1;
@@ -418,11 +418,11 @@ namespace OOTK {
 		/// uses RenderbufferTarget.Renderbuffer and needs no prior Bind for its target.
 		/// </summary>
 		public void Storage(int width, int height, RenderbufferStorage internalFormat) {
-			GL.RenderbufferStorage((RenderbufferTarget)_target, internalFormat, width, height);
+			GL.RenderbufferStorage(_target, internalFormat, width, height);
 		}
 
 		public void Storage(int width, int height, RenderbufferStorage internalFormat, int samples) {
-			GL.RenderbufferStorageMultisample((RenderbufferTarget)_target, samples, internalFormat, width, height);
+			GL.RenderbufferStorageMultisample(_target, samples, internalFormat, width, height);
 		}
 
 		int _renderbufferId = -1;
@@ -768,7 +768,7 @@ namespace OOTK {
 		}
 
 		[Conditional("DEBUG")]
-		void EnsureAciveAndBound() {
+		void EnsureActiveAndBound() {
 
 		}
 

@@ -54,7 +54,7 @@ namespace TQ.ArzLib
             var file = new MemoryStream();
             var writer = new BinaryWriter(file);
 
-            writer.Write((byte[])header);
+            writer.Write(header);
 
             // Tables follow the record bodies directly. Example: a 24-byte header and 1000 bytes
             // of records give recordTableOffset 1024.
