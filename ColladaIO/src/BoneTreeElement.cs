@@ -25,7 +25,7 @@ namespace ColladaIO
 			// Children are the contiguous run FirstChild..FirstChild+ChildCount-1 of boneArray; a
 			// ChildCount of zero gives no children.
 			this.Children = boneArray
-				.Where((x, y) => Bone.FirstChild <= y && y < Bone.FirstChild + Bone.ChildCount)
+				.Where((x, index) => Bone.FirstChild <= index && index < Bone.FirstChild + Bone.ChildCount)
 				.Select(x => new BoneTreeElement(x, boneArray, this)).ToArray();
 		}
 

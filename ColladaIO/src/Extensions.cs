@@ -13,14 +13,13 @@ namespace ColladaIO
 		public static BoneTreeElement[] GetBoneTree(this Bone[] bones)
 		{
 			List<BoneTreeElement> list = new List<BoneTreeElement>();
-			Bone[] array = bones;
-			foreach (Bone bone in array)
+			foreach (Bone bone in bones)
 			{
 				// A bone already found in an earlier tree is skipped, so it never starts a second
 				// root.
-				if (list.Select((BoneTreeElement x) => x.FindBone(bone)).Where((BoneTreeElement x) => x != null).Count() == 0)
+				if (list.Select(x => x.FindBone(bone)).Where(x => x != null).Count() == 0)
 				{
-					list.Add(new BoneTreeElement(bone, bones, null));
+					list.Add(new BoneTreeElement(bone, bones));
 				}
 			}
 			return list.ToArray();
@@ -31,13 +30,12 @@ namespace ColladaIO
 		/// </summary>
 		public static BoneTreeElement FindBone(this BoneTreeElement[] boneTreeRoots, Bone bone)
 		{
-			BoneTreeElement[] array = boneTreeRoots;
-			foreach (BoneTreeElement boneTreeElement in array)
+			foreach (BoneTreeElement root in boneTreeRoots)
 			{
-				BoneTreeElement boneTreeElement2 = boneTreeElement.FindBone(bone);
-				if (boneTreeElement2 != null)
+				BoneTreeElement result = root.FindBone(bone);
+				if (result != null)
 				{
-					return boneTreeElement2;
+					return result;
 				}
 			}
 			return null;
@@ -45,7 +43,7 @@ namespace ColladaIO
 
 		public static XElement[] GetRigNodes(this BoneTreeElement[] boneTreeRoots)
 		{
-			return boneTreeRoots.Select((BoneTreeElement x) => x.GetRigNode()).ToArray();
+			return boneTreeRoots.Select(x => x.GetRigNode()).ToArray();
 		}
 	}
 }
