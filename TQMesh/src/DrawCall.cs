@@ -8,12 +8,12 @@ namespace TQ.Mesh
     /// </summary>
     public class DrawCall
     {
-        public DrawCall(int shader, int startFace, int faceCount, int[] integers, int? subShader = null, float[,] extents = null)
+        public DrawCall(int shader, int startFace, int faceCount, int[] boneMap, int? subShader = null, float[,] extents = null)
         {
             this.Shader = shader;
             this.StartFace = startFace;
             this.FaceCount = faceCount;
-            this.BoneMap = integers;
+            this.BoneMap = boneMap;
             this.SubShader = subShader;
             this.Extents = extents;
         }
@@ -85,20 +85,20 @@ namespace TQ.Mesh
                 }
             }
 
-            var integerCount = reader.ReadInt32();
+            var boneMapLength = reader.ReadInt32();
             // Checks the bone-map length against the remaining stream before allocating.
-            if (integerCount < 0 || integerCount > (reader.BaseStream.Length - reader.BaseStream.Position) / sizeof(int))
+            if (boneMapLength < 0 || boneMapLength > (reader.BaseStream.Length - reader.BaseStream.Position) / sizeof(int))
             {
                 throw new InvalidDataException("Bone map length exceeds the section length.");
             }
 
-            var integers = new int[integerCount];
-            for (var i = 0; i < integers.Length; i++)
+            var boneMap = new int[boneMapLength];
+            for (var i = 0; i < boneMap.Length; i++)
             {
-                integers[i] = reader.ReadInt32();
+                boneMap[i] = reader.ReadInt32();
             }
 
-            return new DrawCall(shader, startFace, faceCount, integers, subShader, extents);
+            return new DrawCall(shader, startFace, faceCount, boneMap, subShader, extents);
         }
 
         public byte[] GetBytes()
@@ -125,9 +125,9 @@ namespace TQ.Mesh
             // count.
             writer.Write(this.BoneMap.Length);
 
-            foreach (var boneMap in this.BoneMap)
+            foreach (var boneIndex in this.BoneMap)
             {
-                writer.Write(boneMap);
+                writer.Write(boneIndex);
             }
 
             return stream.ToArray();

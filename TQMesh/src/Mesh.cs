@@ -150,7 +150,7 @@ namespace TQ.Mesh
                     case MIFId:
                         mif = ParseMIF(sectionBytes);
                         break;
-                    case 2:
+                    case Section2Id:
                         section2 = sectionBytes;
                         break;
                     case TextDataId:
@@ -218,14 +218,14 @@ namespace TQ.Mesh
             var reader = new BinaryReader(new MemoryStream(buffer));
             reader.BaseStream.Position = offset;
 
-            var stringCount = reader.ReadInt32();
-            if (stringCount < 0 || stringCount > (reader.BaseStream.Length - reader.BaseStream.Position) / 6)
+            var shortCount = reader.ReadInt32();
+            if (shortCount < 0 || shortCount > (reader.BaseStream.Length - reader.BaseStream.Position) / 6)
             {
                 throw new InvalidDataException("Shorts count exceeds the section length.");
             }
 
-            var shorts = new short[stringCount, 3];
-            for (var i = 0; i < stringCount; i++)
+            var shorts = new short[shortCount, 3];
+            for (var i = 0; i < shortCount; i++)
             {
                 shorts[i, 0] = reader.ReadInt16();
                 shorts[i, 1] = reader.ReadInt16();
@@ -535,8 +535,7 @@ namespace TQ.Mesh
             {
                 for (var j = array.GetLowerBound(1); j <= upperDim1; ++j)
                 {
-                    var num = array[i, j];
-                    writer.Write(num);
+                    writer.Write(array[i, j]);
                 }
             }
 

@@ -75,9 +75,9 @@ namespace TQ.Mesh
             var writer = new BinaryWriter(stream);
 
             // Shader name
-            var textureBytes = Encoding.ASCII.GetBytes(this.FileName);
-            writer.Write(textureBytes.Length);
-            writer.Write(textureBytes);
+            var fileNameBytes = Encoding.ASCII.GetBytes(this.FileName);
+            writer.Write(fileNameBytes.Length);
+            writer.Write(fileNameBytes);
 
             // The parameter array serializer writes its own count, matching the parameterCount
             // read in Parse.

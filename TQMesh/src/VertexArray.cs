@@ -63,7 +63,7 @@ namespace TQ.Mesh
             // last vertex, leaving any trailing bytes unread.
             var r = new BinaryReader(new MemoryStream(buffer, offset, buffer.Length - offset));
             var numChunks = r.ReadInt32();
-            var chunkLength = r.ReadInt32();
+            var vertexLength = r.ReadInt32();
             var numVertices = r.ReadInt32();
             var chunks = new int[numChunks];
             for (var i = 0; i < chunks.Length; i++)
@@ -71,10 +71,10 @@ namespace TQ.Mesh
             var vertices = new Vertex[numVertices];
             for (var i = 0; i < vertices.Length; i++)
             {
-                // Each vertex gets exactly chunkLength bytes, so a layout the parser does not
+                // Each vertex gets exactly vertexLength bytes, so a layout the parser does not
                 // fully consume still keeps later vertices aligned.
-                var vb = r.ReadBytes(chunkLength);
-                vertices[i] = Vertex.Parse(vb, chunks, 0);
+                var vertexBytes = r.ReadBytes(vertexLength);
+                vertices[i] = Vertex.Parse(vertexBytes, chunks, 0);
             }
             return new VertexArray(vertices, chunks);
         }

@@ -18,8 +18,8 @@ namespace TQ.Mesh.ShaderParameters
         /// </summary>
         internal static StringParameter Parse(BinaryReader reader)
         {
-            var stlen = reader.ReadInt32();
-            return new StringParameter(Encoding.ASCII.GetString(reader.ReadBytes(stlen)));
+            var valueLength = reader.ReadInt32();
+            return new StringParameter(Encoding.ASCII.GetString(reader.ReadBytes(valueLength)));
         }
 
         public override byte[] GetBytes()
