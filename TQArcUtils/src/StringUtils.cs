@@ -74,13 +74,13 @@ namespace TQ.ArcUtils
             }
         }
 
-        private static void MergeTextData(byte[] td1, byte[] td2, out bool clean, bool verbose)
+        private static void MergeTextData(byte[] mainData, byte[] fillerData, out bool clean, bool verbose)
         {
             clean = true;
             // Both texts are decoded as Windows-1252.
             var cs1252 = Encoding.GetEncoding(1252);
-            var mainText = cs1252.GetString(td1);
-            var fillerText = cs1252.GetString(td2);
+            var mainText = cs1252.GetString(mainData);
+            var fillerText = cs1252.GetString(fillerData);
             // Splitting on both '\r' and '\n' with empty entries removed drops blank lines, so
             // CRLF and bare LF endings give the same lines.
             var mainLines = mainText.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);

@@ -37,26 +37,26 @@ namespace TQ.ArzUtils
             // A null base record gives an empty lookup, so every changed field is copied and
             // nothing is marked removed. Duplicate keys in the base record make ToDictionary
             // throw.
-            var intersection = (baseRecord == null)
+            var baseFields = (baseRecord == null)
                                    ? new Dictionary<string, Field>()
                                    : baseRecord.Fields.ToDictionary(x => x.Key);
             foreach (Field field in changedRecord.Fields)
             {
-                Field bField;
-                if (intersection.TryGetValue(field.Key, out bField))
+                Field baseField;
+                if (baseFields.TryGetValue(field.Key, out baseField))
                 {
-                    if (!field.Equals(bField)) 
+                    if (!field.Equals(baseField)) 
                         fields.AddLast(field);
                     // Removing matched keys leaves the dictionary holding exactly the base fields
                     // that the changed record dropped.
-                    intersection.Remove(field.Key);
+                    baseFields.Remove(field.Key);
                 }
                 else
                 {
                     fields.AddLast(field);
                 }
             }
-            foreach (var kv in intersection)
+            foreach (var kv in baseFields)
             {
                 // Base fields left over after the loop exist only in the base record, so they are
                 // emitted as null fields to mark them as removed.
