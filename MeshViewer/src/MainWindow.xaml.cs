@@ -38,7 +38,7 @@ namespace MeshViewer {
                 catch { return; }
                 var group = new Model3DGroup();
                 var geometry = new GeometryModel3D();
-                var model = new ModelVisual3D {
+                var visual = new ModelVisual3D {
                     Content = group
                 };
                 // Clearing then re-adding the persistent visuals drops the previous mesh while
@@ -84,8 +84,8 @@ namespace MeshViewer {
                 // A new mesh starts without glow; only a texture loaded afterwards is applied.
                 emissive = null;
                 group.Children.Add(geometry);
-                model.Content = group;
-                viewport.Children.Add(model);
+                visual.Content = group;
+                viewport.Children.Add(visual);
                 viewport.InvalidateVisual();
             }
         }

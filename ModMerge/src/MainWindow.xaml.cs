@@ -26,7 +26,7 @@ namespace ModMerge
 {
 	public partial class MainWindow
 	{
-		readonly ResourceManager _iResourceManager = new ResourceManager("ModMerge.ImageResources", System.Reflection.Assembly.GetEntryAssembly());
+		readonly ResourceManager _imageResourceManager = new ResourceManager("ModMerge.ImageResources", System.Reflection.Assembly.GetEntryAssembly());
 		readonly FileSystemAccessRule _accessRule;
 		readonly DirectorySecurity _dSecurity;
 		readonly FileSecurity _fSecurity;
@@ -48,8 +48,8 @@ namespace ModMerge
 			// The access rule grants full control to the current user only, resolved by SID, so
 			// that no other user can change the settings that pick the archive tool. Every created
 			// settings file, folder and output file gets this rule.
-			var dirtyAccountName = WindowsIdentity.GetCurrent().User.Translate(typeof (NTAccount)).ToString();
-			_accessRule = new FileSystemAccessRule(dirtyAccountName, FileSystemRights.FullControl, AccessControlType.Allow);
+			var accountName = WindowsIdentity.GetCurrent().User.Translate(typeof (NTAccount)).ToString();
+			_accessRule = new FileSystemAccessRule(accountName, FileSystemRights.FullControl, AccessControlType.Allow);
 			_dSecurity = new DirectorySecurity();
 			_dSecurity.AddAccessRule(_accessRule);
 			_fSecurity = new FileSecurity();
@@ -221,7 +221,7 @@ namespace ModMerge
 			// valid folder name.
 			var name = destinationTextBox.Text.Trim();
 			_validDest = name != "" && name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0;
-			destStatusImage.Source = ((System.Drawing.Bitmap) _iResourceManager.GetObject(_validDest ? "yesImage" : "noImage")).ToBitmapSource();
+			destStatusImage.Source = ((System.Drawing.Bitmap) _imageResourceManager.GetObject(_validDest ? "yesImage" : "noImage")).ToBitmapSource();
 		}
 
 		private void RefreshModLists()
@@ -288,15 +288,15 @@ namespace ModMerge
 		private void UpdateITDirectoryStatusImage(Image directoryStatusImage, DirectoryInfo directoryInfo, bool itMods)
 		{
 			if(directoryInfo == null)
-				directoryStatusImage.Source = itMods ? ((System.Drawing.Bitmap) _iResourceManager.GetObject("warningImage")).ToBitmapSource() : ((System.Drawing.Bitmap) _iResourceManager.GetObject("noImage")).ToBitmapSource();
+				directoryStatusImage.Source = itMods ? ((System.Drawing.Bitmap) _imageResourceManager.GetObject("warningImage")).ToBitmapSource() : ((System.Drawing.Bitmap) _imageResourceManager.GetObject("noImage")).ToBitmapSource();
 			else
-				directoryStatusImage.Source = itMods ? ((System.Drawing.Bitmap) _iResourceManager.GetObject("yesImage")).ToBitmapSource() : ((System.Drawing.Bitmap) _iResourceManager.GetObject("warningImage")).ToBitmapSource();
+				directoryStatusImage.Source = itMods ? ((System.Drawing.Bitmap) _imageResourceManager.GetObject("yesImage")).ToBitmapSource() : ((System.Drawing.Bitmap) _imageResourceManager.GetObject("warningImage")).ToBitmapSource();
 		}
 		private void UpdateDirectoryStatusImage(Image directoryStatusImage, DirectoryInfo directoryInfo)
 		{
 			directoryStatusImage.Source = directoryInfo == null
-				                              ? ((System.Drawing.Bitmap) _iResourceManager.GetObject("noImage")).ToBitmapSource()
-				                              : ((System.Drawing.Bitmap) _iResourceManager.GetObject("yesImage")).ToBitmapSource();
+				                              ? ((System.Drawing.Bitmap) _imageResourceManager.GetObject("noImage")).ToBitmapSource()
+				                              : ((System.Drawing.Bitmap) _imageResourceManager.GetObject("yesImage")).ToBitmapSource();
 		}
 
 		#endregion
