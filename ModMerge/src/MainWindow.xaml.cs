@@ -419,7 +419,6 @@ namespace ModMerge
 			var tqDbStrings = tqReader.GetStrings().ToArray();
 			Dictionary<string, RecordInfo> tqDb = tqReader.GetRecordInfo().ToDictionary(x => tqDbStrings[x.IdIndex]);
 			var dbRecords = new Dictionary<string, Record>();
-			var dbTempReader = new ArzReader(File.ReadAllBytes(dbSources[0].Database.FullName));
 			foreach(FrontendState.ModInfo mod in dbSources)
 			{
 				var reader = new ArzReader(File.ReadAllBytes(mod.Database.FullName));
